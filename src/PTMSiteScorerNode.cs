@@ -230,8 +230,7 @@ namespace IMP.PhosphoRS2Node
                 msg = string.Format("Localizing {0} ({1}) for {2} ({3}) with a fragment ion mass tolerance of {4} m/z ", m_scoredModification.ModificationName, new string(m_scoredTargetAminoAcids.ToArray()), searchNode.DisplayName, searchNode.ProcessingNodeNumber, Math.Round(massTolerance,3));
 
                 msg += MaxPTMCount.Value == 0 ? "allowing an unlimited number of PTMs with neutral loss " : string.Format("allowing a maximum of {0} PTMs with neutral loss ", MaxPTMCount.Value);
-                // This formats the parameter object itself rather than its Value.
-                msg += MaxIsoformCount.Value == 0 ? "and an unlimited number of isoforms per peptide." : string.Format("and {0} isoforms per peptide.", MaxIsoformCount);
+                msg += MaxIsoformCount.Value == 0 ? "and an unlimited number of isoforms per peptide." : string.Format("and {0} isoforms per peptide.", MaxIsoformCount.Value);
 
                 SendProcessingMessage(msg);
                 m_log.Info(msg);
@@ -429,7 +428,7 @@ namespace IMP.PhosphoRS2Node
                     peaks = null;
                     item = searchSpectraRampId[massPeakIndex];
 
-                    SpectrumType spectrumType = PhosphoRSTypeConverter.ParseType(item.ActivationTypes);
+                    SpectrumType spectrumType = TreatAsEThcD.Value ? SpectrumType.EThcD : PhosphoRSTypeConverter.ParseType(item.ActivationTypes);
 
                     found = cachedPeptideItems.TryGetValue(item, out peptideItems);
                     if (!found)

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace IMP.PhosphoRS
 {
-    public enum SpectrumType { CID_CAD, ECD_ETD, HCD }
+    public enum SpectrumType { CID_CAD, ECD_ETD, HCD, EThcD }
 
     public enum FragmentIonTerminalType { NTerminus, CTerminus }
 

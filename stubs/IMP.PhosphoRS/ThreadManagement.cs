@@ -208,7 +208,7 @@ namespace IMP.PhosphoRS
             double[] losses = modifications.Select(modification => modification?.NeutralLoss ?? 0).ToArray();
 
             SpectrumType type = psm.SpectrumType;
-            bool neutralLoss = type != SpectrumType.ECD_ETD && (m_scoreNLPeaksToo == "True" || (m_scoreNLPeaksToo == "Automatic" && type == SpectrumType.HCD));
+            bool neutralLoss = type != SpectrumType.ECD_ETD && (m_scoreNLPeaksToo == "True" || (m_scoreNLPeaksToo == "Automatic" && type != SpectrumType.CID_CAD));
             int maxCharge = Math.Max(1, psm.PrecursorCharge - 1);
             var ions = new List<double>();
             void Add(double mass)
@@ -217,6 +217,7 @@ namespace IMP.PhosphoRS
             }
 
             // Fragment k holds the N-terminus and the first k residues (b, c), or the rest (y, z).
+            // EThcD scores all four, with neutral losses as HCD.
             for (int k = 1; k < length; k++)
             {
                 double b = masses.Take(k + 1).Sum();
@@ -230,7 +231,7 @@ namespace IMP.PhosphoRS
                     if (neutralLoss && bLoss > 0) Add(b - bLoss);
                     if (neutralLoss && yLoss > 0) Add(y - yLoss);
                 }
-                if (type == SpectrumType.ECD_ETD)
+                if (type == SpectrumType.ECD_ETD || type == SpectrumType.EThcD)
                 {
                     Add(b + Ammonia);
                     Add(y - ZIonDifference);
