@@ -253,13 +253,12 @@ namespace IMP.PhosphoRS2Node
 
                 // All query items are materialised into a list so that packages can be taken by
                 // index across repeated calls to GetNewDataPackage.
-                IEnumerable<MassPeakQueryItem> massPeakQueryItemItems = massPeakReaderService.ReadMassPeakQueryItemsForSearchNodes(workflow, new List<ProcessingNodeInfo>() { searchNodeInfo }, IdentificationTarget.Isoform, SequenceOrigin.Dynamic);
+                IEnumerable<MassPeakQueryItem> massPeakQueryItems = massPeakReaderService.ReadMassPeakQueryItemsForSearchNodes(workflow, new List<ProcessingNodeInfo>() { searchNodeInfo }, IdentificationTarget.Isoform, SequenceOrigin.Dynamic);
                 totalNumberOfSpectra = massPeakReaderService.NumberOfMassPeakQueryItemsForSearchNodes(workflow, new List<ProcessingNodeInfo>() { searchNodeInfo });
                 peptideItemReader = peptideReaderService.GetPeptideItemReader(workflow, searchNodeInfo);
                 
 
-                listMassPeakQueryItems = massPeakQueryItemItems.ToList();
-                massPeakQueryItemItems = null;
+                listMassPeakQueryItems = massPeakQueryItems.ToList();
                 lastPackedSpectraIndex = -1;
                 #endregion
 
@@ -477,17 +476,13 @@ namespace IMP.PhosphoRS2Node
                                             // The weight is this group's share of the spectrum's
                                             // candidate peptides. For example, 3 isoforms out of 6
                                             // candidates gives 0.5.
-                                            ThreadManagement.SpectraPackageItem item2 = new ThreadManagement.SpectraPackageItem(psm, (double)isoPepGroup.Count / (double)peptideItems.Count, positionIsoformGroups);
-                                            data.Add(item2);
+                                            data.Add(new ThreadManagement.SpectraPackageItem(psm, (double)isoPepGroup.Count / peptideItems.Count, positionIsoformGroups));
                                         
                                     }
                                     else
                                     {
                             
-                                            List<int> positionIsoformGroups2 = new List<int>();
-                                            positionIsoformGroups2.AddRange(isoPepGroup.Select((w) => w.PeptideID).ToList());
-                                            ThreadManagement.SpectraPackageItem item3 = new ThreadManagement.SpectraPackageItem(positionIsoformGroups2, (double)(isoPepGroup.Count) / (double)(peptideItems.Count), "Too many NL-allowing PTMs");
-                                            data.Add(item3);
+                                            data.Add(new ThreadManagement.SpectraPackageItem(isoPepGroup.Select((w) => w.PeptideID).ToList(), (double)isoPepGroup.Count / peptideItems.Count, "Too many NL-allowing PTMs"));
                                     }
                             }
                 }
