@@ -188,7 +188,7 @@ namespace IMP.PhosphoRS2Node
                     MassToleranceParameter massToleranceParam = param.Value as MassToleranceParameter;
                     if (massToleranceParam != null)
                     {
-                        massTolerance = (massToleranceParam.Value.GetToleranceInU(1000));
+                        massTolerance = massToleranceParam.Value.GetToleranceInU(1000);
                     }
                 }
             }
@@ -291,7 +291,7 @@ namespace IMP.PhosphoRS2Node
                                      // Progress is the fraction of totalNumberOfSpectra. A message
                                      // is sent only when it rises by at least one percentage
                                      // point, which limits message traffic.
-                                     double percentage = (double)message.spectraProcessed / (double)totalNumberOfSpectra;
+                                     double percentage = (double)message.spectraProcessed / totalNumberOfSpectra;
                                      if (percentage >= oldPercentage + 0.01)
                                      {
                                          oldPercentage = percentage;
@@ -381,7 +381,7 @@ namespace IMP.PhosphoRS2Node
                 if (peptideItems.Count > 0)
                 {
                     ++numberOfSpectraPacked;
-                    numberOfPeptidesPacked += peptideItems.Count();
+                    numberOfPeptidesPacked += peptideItems.Count;
                     searchSpectraRampId.Add(item);
 
                     cachedPeptideItems.Add(item, peptideItems);
@@ -652,7 +652,7 @@ namespace IMP.PhosphoRS2Node
             foreach (string pepSeq in peptideSequences)
             {
 
-                var peptideItems = peptides.Where((g) => g.Sequence == pepSeq).Select((g) => g).ToList(); 
+                var peptideItems = peptides.Where((g) => g.Sequence == pepSeq).ToList(); 
                 peptideItems = peptideItems.OrderBy((o) => o.Rank).ToList();
                 while (peptideItems.Count > 0)
                 {
