@@ -721,30 +721,30 @@ namespace IMP.PhosphoRS2Node
         }
 
 
-        private System.Collections.Generic.Dictionary<Thermo.Magellan.BL.Data.AAModification, System.Collections.Generic.List<char>> allModifications;
-        private System.Collections.Generic.Dictionary<Thermo.Magellan.BL.Data.AAModification, AminoAcidModification > ptmAAModifications;
-        private Thermo.Magellan.BL.Processing.Interfaces.IProcessingNode _searchNode;
+        private Dictionary<AAModification, List<char>> allModifications;
+        private Dictionary<AAModification, AminoAcidModification> ptmAAModifications;
+        private IProcessingNode _searchNode;
         private int totalNumberOfSpectra;
-        private System.Collections.Generic.List<char> ptmTargetAminoAcids;
+        private List<char> ptmTargetAminoAcids;
         private int scoredPTMModID;
-        private System.Diagnostics.Stopwatch stopWatchTotalTime;
+        private Stopwatch stopWatchTotalTime;
         private int lastPackedSpectraIndex;
         private IMP.PhosphoRS.Peak[] peaks;
         private Thermo.Magellan.BL.Reporting.IPeptideItemReader peptideItemReader;
-        private System.Collections.Generic.List<Thermo.Magellan.BL.ReportingData.MassPeakQueryItem> listMassPeakQueryItems;
+        private List<MassPeakQueryItem> listMassPeakQueryItems;
         private int totalNumberOfSpectraPacked;
         private int totalNumberOfPeptidesPacked;
         private Thermo.Magellan.BL.Data.Workflow workflow;
-        private Thermo.Magellan.BL.Data.ProcessingNodeInfo searchNodeInfo;
-        private Thermo.Magellan.BL.Data.AAModification m_scoredModification;
+        private ProcessingNodeInfo searchNodeInfo;
+        private AAModification m_scoredModification;
 
         public int processSpectraCount;
 
-        private Thermo.Magellan.BL.Reporting.IPeptideItemReaderService peptideReaderService;
-        private Thermo.Magellan.BL.Reporting.IMassPeakQueryItemReaderService massPeakReaderService;
+        private IPeptideItemReaderService peptideReaderService;
+        private IMassPeakQueryItemReaderService massPeakReaderService;
 
         [ParameterInfo(Position = 1, Category = "1. Scoring", DisplayName = "Use Fragment Mass Tolerance of Search Node", Description = "Use the fragment mass tolerance set in the search node for matching fragment ion peaks.", DefaultValue = "True", IsAdvanced = true)]
-        public Thermo.Magellan.BL.Data.BooleanParameter UseDefaultTolerance;
+        public BooleanParameter UseDefaultTolerance;
         [ParameterInfo(Position = 2, Category = "1. Scoring", DisplayName = "Fragment Mass Tolerance", Description = "The mass tolerance used for matching fragment ion peaks. \r\nNote: The set mass tolerance will only be used, when the 'Use Fragment Mass Tolerance of Search Node' parameter is set to false.", Subset = "Da|mmu",
             DefaultValue = "0.5 Da", MinimumValue = "0.0001 Da", MaximumValue = "1.0 Da", IsAdvanced = true, IntendedPurpose = ParameterPurpose.FragmentMassTolerance)]
         public MassToleranceParameter FragmentTolerance;
@@ -754,7 +754,7 @@ DefaultValue = "Automatic", IsMultiSelect = false, IsAdvanced = true)]
         public EnumParameter ScoreNLPeaksToo;
 
         [ParameterInfo(Position = 4, Category = "1. Scoring", DisplayName = "Treat all spectra as EThcD", Description = "If this parameter is set to 'true' then phosphoRS will treat all analyzed spectra as EThcD, considering b- and y-ions as well as c- and z-ions for scoring.'False' would indicate that phosphoRS chooses automatically, which fragment ion types should be considered for site localization.", DefaultValue = "False", IsAdvanced = true)]
-        public Thermo.Magellan.BL.Data.BooleanParameter TreatAsEThcD;
+        public BooleanParameter TreatAsEThcD;
 
         [ParameterInfo(Position = 1, Category = "2. Performance", DisplayName = "Maximum Position Isoforms", Description = "Specifies the highest number of position isoforms per peptide. Peptides that exceed this cutoff will not be analyzed by phosphoRS. A value of '0' indicates that there should be no limitation.\nPlease note that this parameter dramatically influences the run-time of phosphoRS.", DefaultValue = "200", MinimumValue = "0", IsAdvanced = true)]
         public IntegerParameter MaxIsoformCount;
