@@ -5,7 +5,7 @@ using System;
 namespace IMP.PhosphoRS2Node
 {
     /// <summary>
-    /// Provides Parse mehtod from ActivationType to PhosphoRS.SpectrumType
+    /// Provides Parse method from ActivationType to PhosphoRS.SpectrumType
     /// </summary>
     public static class PhosphoRSTypeConverter
     {
