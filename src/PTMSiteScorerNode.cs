@@ -368,7 +368,7 @@ namespace IMP.PhosphoRS2Node
 
             Dictionary<MassPeakQueryItem, List<PeptideItem>> cachedPeptideItems = new Dictionary<MassPeakQueryItem, List<PeptideItem>>(desiredPackageSize);
             data = new List<ThreadManagement.SpectraPackageItem>(desiredPackageSize);
-            var searchSpectraRampId = new List<MassPeakQueryItem>(desiredPackageSize);
+            var packedQueryItems = new List<MassPeakQueryItem>(desiredPackageSize);
                        
 
             // Packing resumes one past the last index consumed by the previous call, so each
@@ -382,7 +382,7 @@ namespace IMP.PhosphoRS2Node
                 {
                     ++numberOfSpectraPacked;
                     numberOfPeptidesPacked += peptideItems.Count;
-                    searchSpectraRampId.Add(item);
+                    packedQueryItems.Add(item);
 
                     cachedPeptideItems.Add(item, peptideItems);
 
@@ -420,12 +420,12 @@ namespace IMP.PhosphoRS2Node
                     peaksCache.Add(spectrum.Header.SpectrumID, peaksFromPP.ToArray());
                 }
 
-                for (int massPeakIndex = 0; massPeakIndex < searchSpectraRampId.Count; massPeakIndex++)
+                for (int massPeakIndex = 0; massPeakIndex < packedQueryItems.Count; massPeakIndex++)
                 {
                     // The shared peaks field is cleared so that a failed lookup below cannot leave
                     // a previous spectrum's peaks in place.
                     peaks = null;
-                    item = searchSpectraRampId[massPeakIndex];
+                    item = packedQueryItems[massPeakIndex];
 
                     SpectrumType spectrumType = TreatAsEThcD.Value ? SpectrumType.EThcD : PhosphoRSTypeConverter.ParseType(item.ActivationTypes);
 
